@@ -25,4 +25,16 @@ namespace activedsnet
         [DispId(-4)]
         new IEnumerator GetEnumerator();
     }
+
+    [ComImport, TypeIdentifier, Guid("B1B272A3-3625-11D1-A3A4-00C04FB950DC"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface NameTranslate
+    {
+        [DispId(2)]
+        void Init(int lnSetType, [MarshalAs(UnmanagedType.BStr)] string bstrADsPath);
+        [DispId(4)]
+        void Set(int lnSetType, [MarshalAs(UnmanagedType.BStr)] string bstrADsPath);
+        [DispId(5)]
+        [return: MarshalAs(UnmanagedType.BStr)]
+        string Get(int lnFormatType);
+    }
 }

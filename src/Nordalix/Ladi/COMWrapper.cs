@@ -8,7 +8,7 @@ using System.Xml;
 using Extensions;
 namespace Nordalix.Ladi
 {
-    [GuidAttributeAttribute("E5821FB1-A8A0-4FEE-99E9-FEF4AE6AC715")]
+    [GuidAttribute("E5821FB1-A8A0-4FEE-99E9-FEF4AE6AC715")]
     [ComVisibleAttribute(true)]
     [ClassInterfaceAttribute(ClassInterfaceType.AutoDual)]
     public class COMWrapper

@@ -4,7 +4,7 @@ using System.DirectoryServices;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml;
-using Nordalix.Ladi.Extensions;
+using Extensions;
 
 namespace Nordalix.Ladi
 {

@@ -234,12 +234,15 @@ namespace Nordalix.Ladi
 		{
 			string domain = string.Empty;
 			// Drops the final RID to get the domain SID, e.g. "S-1-5-21-1-2-3-500" gives
-			// "S-1-5-21-1-2-3". A SID matching no listed domain makes domainRoot null and throws.
+			// "S-1-5-21-1-2-3".
 			string sid_strip = sid.Substring(0, sid.LastIndexOf("-"));
 			XmlDocument xml = new XmlDocument();
 			xml.LoadXml(GetDomains());
 			XmlNode domainRoot = xml.SelectSingleNode("domains/domain[@objectsid='" + sid_strip + "']");
-			domain = domainRoot.Attributes["name"].Value.ToString();
+			if (domainRoot != null)
+			{
+				domain = domainRoot.Attributes["name"].Value.ToString();
+			}
 			return domain;
 		}
 

@@ -48,9 +48,9 @@ namespace Nordalix.Ladi
 			SID = new SID(sid);
 			string type = string.Empty;
 			ADSearch.GetAccountFromSid(SID.ToString(), ref _domain, ref _sAMAccountName, ref type);
-			// The base type name "adobject" accepts any kind of account; a subclass only accepts a
-			// SID of its own kind.
-			if (Type != "adobject" && Type != type)
+			// The base type name "adobjectold" accepts any kind of account; a subclass only accepts
+			// a SID of its own kind.
+			if (Type != "adobjectold" && Type != type + "old")
 			{
 				string errorMessage = "The object \"" + new SID(sid).ToString() + "\" is a " + type + " and not a " + Type + ".";
 				Logger.LogError(errorMessage);
@@ -92,7 +92,7 @@ namespace Nordalix.Ladi
 				// InvalidProgramException with the original as inner exception.
 				throw new InvalidProgramException(errorMessage, ex);
 			}
-			Logger.LogDebug("The " + Type + " (Domain='" + domain + "', username='" + SAMAccountName + "') was successfully created." + "SID: " + SID.ToString() + ", Domain: " + Domain + ", DistinguishedName: " + DistinguishedName + ", DisplayName: " + DisplayName);
+			Logger.LogDebug("The " + Type + " (Domain='" + domain + "', username='" + SAMAccountName + "') was successfully created." + "SID: " + SID + ", Domain: " + Domain + ", DistinguishedName: " + DistinguishedName + ", DisplayName: " + DisplayName);
 		}
 
 		/// <summary>

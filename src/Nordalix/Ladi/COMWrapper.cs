@@ -150,7 +150,7 @@ namespace Nordalix.Ladi
                     // or blank one is skipped.
                     if (!(string.IsNullOrWhiteSpace(node.Attributes[Global.XML_OBJECTSID].Value)))
                     {
-                        Group lg = new Group(node.Attributes[Global.XML_OBJECTSID].Value)
+                        Group lg = new Group(node.Attributes[Global.XML_OBJECTSID].Value, 24)
                         {
                             AutoCreateUsers = (Convert.ToInt32(node.Attributes["syncusers"].Value) == 1 ? true : false)
                         };
@@ -303,7 +303,7 @@ namespace Nordalix.Ladi
 
         public string GetGroup(string account)
         {
-            Group grp = new Group(account);
+            Group grp = new Group(account, 24);
             return grp.XML;
         
         }

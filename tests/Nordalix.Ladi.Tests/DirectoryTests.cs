@@ -1,0 +1,129 @@
+using System;
+using System.DirectoryServices.ActiveDirectory;
+using System.Linq;
+using System.Xml.Linq;
+using Xunit;
+using static Nordalix.Ladi.Tests.TestEnvironment;
+
+namespace Nordalix.Ladi.Tests
+{
+    /// <summary>
+    /// J2 to J7 through COMWrapper and COMADGroupMembers, over the sample directory.
+    /// </summary>
+    public class DirectoryTests
+    {
+        private const string Groups = "<groups><group objectSid=\"" + ExampleSid + "-1201\" syncusers=\"1\"/><group objectSid=\"" + ExampleSid + "-1203\" syncusers=\"0\"/><group objectSid=\"" + ExampleSid + "-513\" syncusers=\"0\"/></groups>";
+        private const string Attributes = "<attributes><attribute name=\"mail\"/></attributes>";
+        private readonly COMWrapper _wrapper = new COMWrapper();
+
+        public DirectoryTests()
+        {
+            Reset();
+        }
+
+        private static string[] Names(string xml, string element, string attribute)
+        {
+            return XDocument.Parse(xml).Root.DescendantsAndSelf(element).Select(e => (string)e.Attribute(attribute)).OrderBy(n => n).ToArray();
+        }
+
+        [Fact]
+        public void DomainsComeFromTheRegistryWithTheirSids()
+        {
+            Reset("Other.local", "example.local");
+            XElement domains = XElement.Parse(_wrapper.GetActiveDirectoryDomains());
+            Assert.Equal(new[] { "example.local", "other.local" }, domains.Elements("domain").Select(d => (string)d.Attribute("name")));
+            Assert.Equal(new[] { ExampleSid, OtherSid }, domains.Elements("domain").Select(d => (string)d.Attribute("objectsid")));
+            Assert.Equal("1", (string)domains.Element("domain").Attribute("default"));
+        }
+
+        [Fact]
+        public void DomainsAreDiscoveredFromTheJoinedDomainAndItsTrusts()
+        {
+            string machine = ADDomain.GetLocalComputer();
+            XElement domains = XElement.Parse(_wrapper.GetActiveDirectoryDomains());
+            Assert.Equal(new[] { "example.local", "other.local", machine }, domains.Elements("domain").Select(d => (string)d.Attribute("name")));
+            Assert.Equal("0", (string)domains.Elements("domain").Last().Attribute("group"));
+
+            XElement all = XElement.Parse(ADDomain.GetAllDomains());
+            Assert.Equal(3, all.Elements("domain").Count());
+            Assert.Equal("Bidirectional", (string)all.Element("trust").Attribute("direction"));
+
+            Reset();
+            Environment.SetEnvironmentVariable("USERDNSDOMAIN", null);
+            domains = XElement.Parse(_wrapper.GetActiveDirectoryDomains());
+            Assert.Equal(machine, (string)domains.Element("domain").Attribute("name"));
+            Assert.Equal("1", (string)domains.Element("domain").Attribute("default"));
+            Assert.Single(domains.Elements("domain"));
+        }
+
+        [Fact]
+        public void ADomainMissingFromTheDirectoryGivesTheWrappedError()
+        {
+            Reset("missing.local");
+            InvalidProgramException x = Assert.Throws<InvalidProgramException>(() => _wrapper.GetActiveDirectoryDomains());
+            Assert.IsType<ActiveDirectoryObjectNotFoundException>(x.InnerException);
+        }
+
+        [Fact]
+        public void FindUsersMatchesThePrefixInADomain()
+        {
+            string users = _wrapper.FindUsers("example.local", "J");
+            Assert.Equal(new[] { "jbeam", "jdoe", "jsmith" }, Names(users, "user", "sAMAccountName"));
+            Assert.Contains("CN=Support,OU=Groups,DC=example,DC=local", Names(users, "group", "distinguishedName"));
+            Assert.Equal(new[] { "aberg" }, Names(_wrapper.FindUsers("example.local", "anna"), "user", "sAMAccountName"));
+            Assert.Empty(Names(_wrapper.FindUsers("example.local", "j)(sAMAccountName=*"), "user", "sAMAccountName"));
+            Assert.Throws<ArgumentException>(() => _wrapper.FindUsers("missing.local", "j"));
+        }
+
+        [Fact]
+        public void FindGroupsMatchesThePrefixButNotOnThisMachine()
+        {
+            Assert.Equal(new[] { "Sales", "Sales Managers" }, Names(_wrapper.FindGroups("example.local", "sales"), "group", "sAMAccountName"));
+            ArgumentException x = Assert.Throws<ArgumentException>(() => _wrapper.FindGroups(ADDomain.GetLocalComputer(), ""));
+            Assert.Equal("Searching for local groups is not supported.", x.Message);
+        }
+
+        [Fact]
+        public void GroupMembersOfSyncingGroupsComeInBatches()
+        {
+            COMADGroupMembers members = new COMADGroupMembers { BatchSize = 1 };
+            members.Load(Groups, Attributes);
+
+            Assert.Equal(3, members.Count);
+            XElement batch = XElement.Parse(members.GetBatch());
+            Assert.True(members.IsEndOfFile);
+            Assert.Equal(3, members.Index);
+            Assert.Equal(new[] { "jdoe", "jsmith", "onord" }, Names(batch.ToString(), "user", "sAMAccountName"));
+            Assert.Equal("olle.nord@other.local", (string)batch.Elements("user").Single(u => (string)u.Attribute("sAMAccountName") == "onord").Attribute("mail"));
+            XElement jdoe = batch.Elements("user").Single(u => (string)u.Attribute("sAMAccountName") == "jdoe");
+            Assert.Equal(new[] { "Domain Users", "Sales", "Sales Managers", "Support" }, jdoe.Elements("group").Select(g => (string)g.Attribute("sAMAccountName")).OrderBy(n => n));
+            Assert.Empty(XElement.Parse(members.GetBatch()).Elements());
+            Assert.Equal(3, XElement.Parse(members.Xml).Elements("user").Count());
+        }
+
+        [Fact]
+        public void OneUserCarriesTheGivenGroupsItBelongsTo()
+        {
+            string user = _wrapper.GetActiveDirectoryUser(ExampleSid + "-1102", Groups, Attributes);
+            XElement jdoe = XElement.Parse(user);
+            Assert.Equal("jane.doe@example.local", (string)jdoe.Attribute("mail"));
+            Assert.Equal(new[] { "Domain Users", "Sales", "Support" }, jdoe.Elements("group").Select(g => (string)g.Attribute("sAMAccountName")).OrderBy(n => n));
+
+            XElement local = XElement.Parse(_wrapper.GetActiveDirectoryUser(LocalSid + "-1001", Groups, null));
+            Assert.Equal("alice", (string)local.Attribute("sAMAccountName"));
+            Assert.Equal("Alice Andersson", (string)local.Attribute("displayName"));
+
+            Assert.Equal("jsmith", (string)XElement.Parse(_wrapper.GetUser(ExampleSid + "-1101")).Attribute("sAMAccountName"));
+        }
+
+        [Fact]
+        public void OneGroupIsFoundByDistinguishedNameSidOrAccountName()
+        {
+            foreach (string account in new[] { "CN=Sales Managers,OU=Groups,DC=example,DC=local", ExampleSid + "-1202", "Sales Managers" })
+            {
+                XElement group = XElement.Parse(_wrapper.GetGroup(account));
+                Assert.Equal(ExampleSid + "-1202", (string)group.Attribute("objectSid"));
+            }
+        }
+    }
+}

@@ -11,7 +11,7 @@ namespace Nordalix.Ladi.Tests
 {
     /// <summary>
     /// Points the registry and the log at a folder of the test run's own, before the library
-    /// first reads them, joins this machine to example.local of the sample directory, and empties
+    /// first reads them, gives the SQL connection's Windows sign-in its credentials, joins this machine to example.local of the sample directory, and empties
     /// the library's memory cache between tests.
     /// </summary>
     internal static class TestEnvironment
@@ -23,6 +23,7 @@ namespace Nordalix.Ladi.Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Root, "ProgramData"));
             Environment.SetEnvironmentVariable("LADI_DIRECTORY", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "directory.ldif"));
+            Environment.SetEnvironmentVariable("NTLM_USER_FILE", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ntlm-credentials"));
         }
 
         public const string ExampleSid = "S-1-5-21-1004336348-1177238915-682003330";

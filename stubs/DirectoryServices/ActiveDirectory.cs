@@ -9,11 +9,7 @@ namespace System.DirectoryServices.ActiveDirectory
 {
     public enum DirectoryContextType
     {
-        Domain = 0,
-        Forest = 1,
-        DirectoryServer = 2,
-        ConfigurationSet = 3,
-        ApplicationPartition = 4
+        Domain = 0
     }
 
     public enum TrustDirection
@@ -27,11 +23,8 @@ namespace System.DirectoryServices.ActiveDirectory
     {
         public DirectoryContext(DirectoryContextType contextType, string name)
         {
-            ContextType = contextType;
             Name = name;
         }
-
-        public DirectoryContextType ContextType { get; private set; }
 
         public string Name { get; private set; }
     }

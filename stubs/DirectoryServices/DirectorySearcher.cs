@@ -69,7 +69,6 @@ namespace System.DirectoryServices
     {
         internal SearchResult(Directory directory, LdifEntry entry, string path, IEnumerable<string> propertiesToLoad)
         {
-            Path = path;
             Properties = new ResultPropertyCollection();
             foreach (string name in propertiesToLoad.Select(n => n.ToLower()).Distinct())
             {
@@ -81,8 +80,6 @@ namespace System.DirectoryServices
             }
             Properties.Add("adspath", new ResultPropertyValueCollection(new List<object> { path }));
         }
-
-        public string Path { get; private set; }
 
         public ResultPropertyCollection Properties { get; private set; }
     }

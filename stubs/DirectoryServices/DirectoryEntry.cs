@@ -93,12 +93,12 @@ namespace System.DirectoryServices
 
         public object Invoke(string methodName, params object[] args)
         {
-            if (methodName != "members" || !_entry.Is("group"))
+            if (methodName != "members" || !_local || !_entry.Is("group"))
             {
                 throw new NotSupportedException(methodName);
             }
             string prefix = Path.Substring(0, Path.LastIndexOf('/') + 1);
-            return new AdsObject(null, _directory.Members(_entry).Select(m => new DirectoryEntry(_local ? prefix + m.Name : "LDAP://" + m.Dn))).GetTransparentProxy();
+            return new AdsObject(null, _directory.Members(_entry).Select(m => new DirectoryEntry(prefix + m.Name))).GetTransparentProxy();
         }
 
         public void Dispose()
@@ -166,7 +166,7 @@ namespace System.DirectoryServices
 
         public bool CanCastTo(Type fromType, object o)
         {
-            return fromType.Name == (_members == null ? "IADs" : "IADsMembers") || fromType == typeof(IEnumerable);
+            return fromType.Name == (_members == null ? "IADs" : "IADsMembers");
         }
 
         public override IMessage Invoke(IMessage msg)

@@ -173,7 +173,7 @@ namespace System.DirectoryServices
         }
 
         /// <summary>
-        /// Builds a test from an LDAP filter: &amp;, |, !, equality, presence and substrings, with
+        /// Builds a test from an LDAP filter: &amp;, |, equality, presence and substrings, with
         /// \hh escapes, compared without regard to case. A binary value also matches its SID text.
         /// </summary>
         public Func<LdifEntry, bool> ParseFilter(string filter)
@@ -196,12 +196,6 @@ namespace System.DirectoryServices
                 }
                 test = op == '&' ? (Func<LdifEntry, bool>)(e => parts.All(p => p(e))) : e => parts.Any(p => p(e));
             }
-            else if (op == '!')
-            {
-                position++;
-                Func<LdifEntry, bool> inner = ParseFilter(filter, ref position);
-                test = e => !inner(e);
-            }
             else
             {
                 int end = filter.IndexOf(')', position);
@@ -210,9 +204,7 @@ namespace System.DirectoryServices
                 string attribute = item.Substring(0, item.IndexOf('='));
                 string value = item.Substring(attribute.Length + 1);
                 Regex pattern = new Regex("^" + string.Join(".*", value.Split('*').Select(p => Regex.Escape(Unescape(p)))) + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                test = e => Values(e, attribute).Any(v => v is byte[]
-                    ? pattern.IsMatch(SidToText((byte[])v)) || pattern.IsMatch(new string(((byte[])v).Select(b => (char)b).ToArray()))
-                    : pattern.IsMatch(v.ToString()));
+                test = e => Values(e, attribute).Any(v => pattern.IsMatch(v is byte[] ? SidToText((byte[])v) : v.ToString()));
             }
             position++;
             return test;

@@ -44,20 +44,12 @@ namespace System.DirectoryServices
 
         public string Path { get; private set; }
 
+        /// <summary>
+        /// The class of a local account, as WinNT gives it.
+        /// </summary>
         public string SchemaClassName
         {
-            get
-            {
-                if (_entry == null)
-                {
-                    return "Computer";
-                }
-                if (_local)
-                {
-                    return _entry.Is("group") ? "Group" : "User";
-                }
-                return _entry.Text("objectClass").LastOrDefault();
-            }
+            get { return _entry.Is("group") ? "Group" : "User"; }
         }
 
         public PropertyCollection Properties
@@ -147,7 +139,7 @@ namespace System.DirectoryServices
     }
 
     /// <summary>
-    /// An ADSI object as the COM caller sees it: an entry (IADs: Class, ADsPath) or a group's
+    /// An ADSI object as the COM caller sees it: an entry (IADs: Class) or a group's
     /// members (IADsMembers: GetEnumerator).
     /// </summary>
     internal class AdsObject : RealProxy, IRemotingTypeInfo
@@ -177,9 +169,6 @@ namespace System.DirectoryServices
             {
                 case "get_Class":
                     result = Entry.SchemaClassName;
-                    break;
-                case "get_ADsPath":
-                    result = Entry.Path;
                     break;
                 case "GetEnumerator":
                     result = _members.Select(m => new AdsObject(m, null).GetTransparentProxy()).ToList().GetEnumerator();

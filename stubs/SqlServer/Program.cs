@@ -196,8 +196,7 @@ namespace SqlServerStub
         private byte[] Rpc(byte[] message)
         {
             Reader reader = new Reader(message, BitConverter.ToInt32(message, 0));
-            int nameLength = reader.UInt16();
-            string procedure = nameLength == 0xFFFF ? "#" + reader.UInt16() : reader.Unicode(nameLength);
+            string procedure = reader.Unicode(reader.UInt16());
             reader.UInt16();
             Dictionary<string, object> parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             while (!reader.AtEnd)
@@ -367,22 +366,8 @@ namespace SqlServerStub
                     int length = Byte();
                     _position += length;
                     return length == 0 ? null : (object)BitConverter.ToInt32(_data, _position - length);
-                case 0xE7:
-                    int max = UInt16();
-                    _position += 5;
-                    if (max == 0xFFFF)
-                    {
-                        return Plp();
-                    }
-                    int bytes = UInt16();
-                    return bytes == 0xFFFF ? null : Unicode(bytes / 2);
                 case 0xF1:
-                    if (Byte() != 0)
-                    {
-                        Unicode(Byte());
-                        Unicode(Byte());
-                        Unicode(UInt16());
-                    }
+                    Byte(); // no XML schema
                     return Plp();
                 default:
                     throw new NotSupportedException("The stand-in does not read parameters of TDS type " + type + ".");

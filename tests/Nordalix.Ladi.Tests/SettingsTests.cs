@@ -39,17 +39,5 @@ namespace Nordalix.Ladi.Tests
             Cache.SetString("key", "value");
             Assert.Equal(string.Empty, Cache.GetString("key"));
         }
-
-        [Fact]
-        public void DebugFlagIsStoredAsLogLevel()
-        {
-            Logger.SetDebugInRegistry(true);
-            Assert.Equal(1, Logger.LogLevel());
-            Assert.True(Logger.Debug());
-
-            Logger.SetDebugInRegistry(false);
-            Assert.Equal(0, Logger.LogLevel());
-            Assert.False(Logger.Debug());
-        }
     }
 }

@@ -8,8 +8,10 @@ namespace activedsnet
     [ComImport, Guid("FD8256D0-FD15-11CE-ABC4-02608C9E7553"), TypeIdentifier()]
     public interface IADs
     {
+        void _VtblGap1_1();
         [DispId(3)]
         string Class { [return: MarshalAs(UnmanagedType.BStr)] get; }
+        void _VtblGap2_1();
         [DispId(5)]
         string ADsPath { [return: MarshalAs(UnmanagedType.BStr)] get; }
     }
@@ -17,6 +19,7 @@ namespace activedsnet
     [ComImport, TypeIdentifier, Guid("451A0030-72EC-11CF-B03B-00AA006E0975")]
     public interface IADsMembers : IEnumerable
     {
+        void _VtblGap1_1();
         /// <summary>
         /// This marshaler turns the COM IEnumVARIANT into a .NET IEnumerator so foreach works over
         /// the members.

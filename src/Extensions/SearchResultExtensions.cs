@@ -39,7 +39,7 @@ namespace Extensions
                     propertyName = "objectSid";
                     break;
                 case ADProperty.Path:
-                    propertyName = "Path";
+                    propertyName = "ADsPath";
                     break;
                 case ADProperty.PrimaryGroupSID:
                     // The stored attribute is the relative PrimaryGroupID; the SID is built from

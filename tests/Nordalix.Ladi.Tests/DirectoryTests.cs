@@ -2,6 +2,7 @@ using System;
 using System.DirectoryServices.ActiveDirectory;
 using System.Linq;
 using System.Xml.Linq;
+using Extensions;
 using Xunit;
 using static Nordalix.Ladi.Tests.TestEnvironment;
 
@@ -124,6 +125,7 @@ namespace Nordalix.Ladi.Tests
                 XElement group = XElement.Parse(_wrapper.GetGroup(account));
                 Assert.Equal(ExampleSid + "-1202", (string)group.Attribute("objectSid"));
             }
+            Assert.Equal("LDAP://CN=Sales,OU=Groups,DC=example,DC=local", ADSearch.FindOne("LDAP://example.local", "(sAMAccountName=Sales)").GetProperty(ADProperty.Path));
         }
     }
 }

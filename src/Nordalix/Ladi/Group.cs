@@ -210,13 +210,14 @@ namespace Nordalix.Ladi
 
                     SearchResult res = ADSearch.FindOne(ldapPath, filter, attList);
 
-                    if (res.Properties["objectClass"].Contains("group") && (options & (int)GroupOptions.GroupMembers) > 0)
+                    // An orphaned principal, whose account is gone, is not found and is skipped.
+                    if (res != null && res.Properties["objectClass"].Contains("group") && (options & (int)GroupOptions.GroupMembers) > 0)
                     {
                         Group group = new Group(res);
                         group.Parent = this;
                         _groups.Add(group);
                     }
-                    else if (res.Properties["objectClass"].Contains("user") && (options & (int)GroupOptions.UserMembers) > 0)
+                    else if (res != null && res.Properties["objectClass"].Contains("user") && (options & (int)GroupOptions.UserMembers) > 0)
                     {
                         _users.Add(new User(res));
                     }

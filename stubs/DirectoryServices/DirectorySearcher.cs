@@ -1,6 +1,7 @@
 // Stand-in for System.DirectoryServices.DirectorySearcher over the LDIF directory (see
-// Directory.cs): searches the subtree of its root's entry with an LDAP filter, and returns the
-// loaded properties that each entry has, plus adspath, under lowercase names.
+// Directory.cs): searches the subtree of its root's entry with an LDAP filter (an LDAP:// root
+// within its own domain, a GC:// root into the child domains too, as a global catalog does), and
+// returns the loaded properties that each entry has, plus adspath, under lowercase names.
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -32,12 +33,12 @@ namespace System.DirectoryServices
         {
             Directory directory = _searchRoot._directory;
             Func<LdifEntry, bool> test = directory.ParseFilter(Filter);
-            IEnumerable<LdifEntry> found = directory.Subtree(_searchRoot._entry).Where(test);
+            string scheme = _searchRoot.Path.Substring(0, _searchRoot.Path.IndexOf("://") + 3);
+            IEnumerable<LdifEntry> found = directory.Subtree(_searchRoot._entry).Where(e => scheme == "GC://" || e.Domain == _searchRoot._entry.Domain).Where(test);
             if (SizeLimit > 0)
             {
                 found = found.Take(SizeLimit);
             }
-            string scheme = _searchRoot.Path.Substring(0, _searchRoot.Path.IndexOf("://") + 3);
             return new SearchResultCollection(found.Select(e => new SearchResult(directory, e, scheme + e.Dn, PropertiesToLoad.Cast<string>())).ToList());
         }
 

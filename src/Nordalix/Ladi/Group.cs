@@ -297,7 +297,12 @@ namespace Nordalix.Ladi
 
             foreach (SearchResult result in results)
             {
-                _users.Add(new User(result));
+                // Across the global catalog the primaryGroupID RID is this group's only in its own
+                // domain, so a user of another domain counts only through memberOf.
+                if (!severalDomains || ADDomain.GetDomainFromDistinguishedName(result.GetProperty(ADProperty.DistinguishedName)) == Domain || result.Properties["memberOf"].Contains(DistinguishedName))
+                {
+                    _users.Add(new User(result));
+                }
             }
             results.Dispose();
         }

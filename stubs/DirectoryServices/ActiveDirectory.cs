@@ -29,7 +29,7 @@ namespace System.DirectoryServices.ActiveDirectory
         public string Name { get; private set; }
     }
 
-    public class Domain
+    public class Domain : IDisposable
     {
         private readonly Directory _directory;
         private readonly LdifEntry _entry;
@@ -80,6 +80,10 @@ namespace System.DirectoryServices.ActiveDirectory
         {
             return new TrustRelationshipInformationCollection(_directory.Subtree(_entry).Where(e => e.Is("trustedDomain")).Select(e =>
                 new TrustRelationshipInformation(Name, e.Text("trustPartner")[0].ToLower(), (TrustDirection)int.Parse(e.Text("trustDirection")[0]))));
+        }
+
+        public void Dispose()
+        {
         }
     }
 

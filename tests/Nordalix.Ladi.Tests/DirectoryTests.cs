@@ -1,5 +1,5 @@
 using System;
-using System.DirectoryServices.ActiveDirectory;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Extensions;
@@ -58,11 +58,35 @@ namespace Nordalix.Ladi.Tests
         }
 
         [Fact]
-        public void ADomainMissingFromTheDirectoryGivesTheWrappedError()
+        public void AnUnreachableDomainIsListedWithoutItsSid()
         {
-            Reset("missing.local");
-            InvalidProgramException x = Assert.Throws<InvalidProgramException>(() => _wrapper.GetActiveDirectoryDomains());
-            Assert.IsType<ActiveDirectoryObjectNotFoundException>(x.InnerException);
+            Reset("missing.local", "example.local");
+            XElement domains = XElement.Parse(_wrapper.GetActiveDirectoryDomains());
+            Assert.Equal(new[] { ExampleSid, "" }, domains.Elements("domain").Select(d => (string)d.Attribute("objectsid")));
+        }
+
+        [Fact]
+        public void AllDomainsFollowTheTrustsOfEveryDomainFound()
+        {
+            // b.local trusts c.local, which trusts a.local (sorted before it), which trusts the
+            // unreachable x.local.
+            string sample = Environment.GetEnvironmentVariable("LADI_DIRECTORY"), directory = Path.Combine(Root, "trusts.ldif");
+            File.WriteAllText(directory, "dn: DC=b,DC=local\nobjectSid: S-1-5-21-2\n\ndn: DC=c,DC=local\nobjectSid: S-1-5-21-3\n\ndn: DC=a,DC=local\nobjectSid: S-1-5-21-1\n\n"
+                + "dn: CN=c,CN=System,DC=b,DC=local\nobjectClass: trustedDomain\ntrustPartner: c.local\ntrustDirection: 3\n\n"
+                + "dn: CN=a,CN=System,DC=c,DC=local\nobjectClass: trustedDomain\ntrustPartner: a.local\ntrustDirection: 3\n\n"
+                + "dn: CN=x,CN=System,DC=a,DC=local\nobjectClass: trustedDomain\ntrustPartner: x.local\ntrustDirection: 2\n");
+            Environment.SetEnvironmentVariable("LADI_DIRECTORY", directory);
+            Environment.SetEnvironmentVariable("USERDNSDOMAIN", "b.local");
+            try
+            {
+                XElement all = XElement.Parse(ADDomain.GetAllDomains());
+                Assert.Contains(all.Elements("trust"), t => (string)t.Attribute("source") == "a.local" && (string)t.Attribute("target") == "x.local");
+                Assert.Equal("", (string)all.Elements("domain").Single(d => (string)d.Attribute("name") == "x.local").Attribute("objectsid"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LADI_DIRECTORY", sample);
+            }
         }
 
         [Fact]

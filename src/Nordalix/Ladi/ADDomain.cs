@@ -154,14 +154,23 @@ namespace Nordalix.Ladi
 				object value = domainList[key];
 				e.SetAttribute("name", key.ToString().ToLower());
 				string sid = string.Empty;
-				// Every other domain is contacted to read its SID; an unreachable domain makes
-				// this whole call throw.
+				// Every other domain is contacted to read its SID; an unreachable domain is listed
+				// without it.
 				if (key.ToString().ToLower() != GetLocalComputer().ToLower())
 				{
 					DirectoryContext context = new DirectoryContext(DirectoryContextType.Domain, key.ToString());
-					System.DirectoryServices.ActiveDirectory.Domain remoteDomain = System.DirectoryServices.ActiveDirectory.Domain.GetDomain(context);
-					System.DirectoryServices.DirectoryEntry remoteDomainEntry = remoteDomain.GetDirectoryEntry();
-					sid = SID.ConvertSIDBinary2Text((byte[])remoteDomainEntry.Properties["objectSid"].Value);
+					try
+					{
+						System.DirectoryServices.ActiveDirectory.Domain remoteDomain = System.DirectoryServices.ActiveDirectory.Domain.GetDomain(context);
+						System.DirectoryServices.DirectoryEntry remoteDomainEntry = remoteDomain.GetDirectoryEntry();
+						sid = SID.ConvertSIDBinary2Text((byte[])remoteDomainEntry.Properties["objectSid"].Value);
+						remoteDomainEntry.Dispose();
+						remoteDomain.Dispose();
+					}
+					catch (Exception ex)
+					{
+						Logger.LogError("The SID of the domain " + key + " could not be read (" + ex.Message + ").");
+					}
 				}
 				e.SetAttribute("objectsid", sid);
 				xml.DocumentElement.AppendChild(e);
@@ -402,12 +411,22 @@ namespace Nordalix.Ladi
 					string name = domainList.GetKey(i).ToString().ToLower();
 					e.SetAttribute("name", name);
 					string sid = string.Empty;
+					// An unreachable domain is listed without its SID, so the other domains still work.
 					if (name != GetLocalComputer().ToLower())
 					{
 						DirectoryContext context = new DirectoryContext(DirectoryContextType.Domain, name);
-						System.DirectoryServices.ActiveDirectory.Domain remoteDomain = System.DirectoryServices.ActiveDirectory.Domain.GetDomain(context);
-						System.DirectoryServices.DirectoryEntry remoteDomainEntry = remoteDomain.GetDirectoryEntry();
-						sid = SID.ConvertSIDBinary2Text((byte[])remoteDomainEntry.Properties["objectSid"].Value);
+						try
+						{
+							System.DirectoryServices.ActiveDirectory.Domain remoteDomain = System.DirectoryServices.ActiveDirectory.Domain.GetDomain(context);
+							System.DirectoryServices.DirectoryEntry remoteDomainEntry = remoteDomain.GetDirectoryEntry();
+							sid = SID.ConvertSIDBinary2Text((byte[])remoteDomainEntry.Properties["objectSid"].Value);
+							remoteDomainEntry.Dispose();
+							remoteDomain.Dispose();
+						}
+						catch (Exception ex)
+						{
+							Logger.LogError("The SID of the domain " + name + " could not be read (" + ex.Message + ").");
+						}
 					}
 					e.SetAttribute("objectsid", sid);
 					if (domainList.GetByIndex(i).ToString() == "1")
@@ -519,6 +538,8 @@ namespace Nordalix.Ladi
 					}
 					/* Domain checked */
 					domainList[key] = (int)1;
+					// A domain found here may sort before this one, so the scan starts over.
+					i = -1;
 				}
 			}
 		}

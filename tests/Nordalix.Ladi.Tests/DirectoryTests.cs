@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -98,6 +99,16 @@ namespace Nordalix.Ladi.Tests
             Assert.Equal(new[] { "aberg" }, Names(_wrapper.FindUsers("example.local", "anna"), "user", "sAMAccountName"));
             Assert.Empty(Names(_wrapper.FindUsers("example.local", "j)(sAMAccountName=*"), "user", "sAMAccountName"));
             Assert.Throws<ArgumentException>(() => _wrapper.FindUsers("missing.local", "j"));
+        }
+
+        [Fact]
+        public void SearchesWithAnotherLimitOrOtherAttributesAreNotServedFromTheCache()
+        {
+            string root = "LDAP://example.local";
+            Assert.Single(Names(ADSearch.FindGroupsXML(root, "(objectClass=group)", 1), "group", "sAMAccountName"));
+            Assert.Equal(4, Names(ADSearch.FindGroupsXML(root, "(objectClass=group)"), "group", "sAMAccountName").Length);
+            Assert.Single(Names(ADSearch.FindUsersXML(root, "(objectClass=user)", 1), "user", "sAMAccountName"));
+            Assert.Equal(4, Names(ADSearch.FindUsersXML(root, "(objectClass=user)", 0, new List<string> { "mail" }), "user", "mail").Count(m => m != null));
         }
 
         [Fact]

@@ -110,9 +110,10 @@ namespace Nordalix.Ladi
 
         public static string FindGroupsXML(string Root, string Filter, int SizeLimit = 0)
         {
-            // The cache key joins root, filter and method name. An empty cached string counts as a
-            // miss, so an empty result is never served from the cache.
-            string result = Cache.GetString(Root + ";" + Filter + ";FindGroupsXML");
+            // The cache key joins root, filter, size limit and method name. An empty cached string
+            // counts as a miss, so an empty result is never served from the cache.
+            string cacheKey = Root + ";" + Filter + ";" + SizeLimit + ";FindGroupsXML";
+            string result = Cache.GetString(cacheKey);
             if (result.Length == 0)
             {
                 SearchResultCollection groups = FindAll(Root, Filter, SizeLimit);
@@ -135,7 +136,7 @@ namespace Nordalix.Ladi
                 strings[groupArray.Count() + 1] = "</groups>";
 
                 result = string.Join(string.Empty, strings);
-                Cache.SetString(Root + ";" + Filter + ";FindGroupsXML", result);
+                Cache.SetString(cacheKey, result);
             }
             return result;
         }
@@ -284,7 +285,8 @@ namespace Nordalix.Ladi
 
         public static string FindUsersXML(string Root, string Filter, int SizeLimit = 0, List<string> attributeList = null)
         {
-            string result = Cache.GetString(Root + ";" + Filter + ";FindUsersXML");
+            string cacheKey = Root + ";" + Filter + ";" + SizeLimit + ";" + string.Join(",", attributeList ?? new List<string>()) + ";FindUsersXML";
+            string result = Cache.GetString(cacheKey);
             if (result.Length == 0)
             {
                 SearchResultCollection users = FindAll(Root, Filter, SizeLimit, attributeList);
@@ -305,7 +307,7 @@ namespace Nordalix.Ladi
                 strings[userArray.Count() + 1] = "</users>";
 
                 result = string.Join(string.Empty, strings);
-                Cache.SetString(Root + ";" + Filter + ";FindUsersXML", result);
+                Cache.SetString(cacheKey, result);
             }
             return result;
         }

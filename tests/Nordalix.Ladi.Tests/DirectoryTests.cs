@@ -150,6 +150,10 @@ namespace Nordalix.Ladi.Tests
             Assert.Equal("Alice Andersson", (string)local.Attribute("displayName"));
 
             Assert.Equal("jsmith", (string)XElement.Parse(_wrapper.GetUser(ExampleSid + "-1101")).Attribute("sAMAccountName"));
+
+            Reset("sub.example.local");
+            XElement ssub = XElement.Parse(_wrapper.GetActiveDirectoryUser("S-1-5-21-4000000001-4000000002-4000000003-1101", null, null));
+            Assert.Equal(new[] { "CN=Sub Staff,CN=Users,DC=sub,DC=example,DC=local" }, ssub.Element("memberof").Elements("group").Select(g => (string)g.Attribute("distinguishedName")));
         }
 
         [Fact]

@@ -272,9 +272,9 @@ namespace Nordalix.Ladi
                     domainName = domainName.Trim('.');
 
                     var allowedDomains = Global.GetDomainsFromRegistry();
-                    // An empty allowed list accepts every domain. Otherwise this is a substring
-                    // test, so an allowed "sub.corp.com" also accepts "corp.com".
-                    if ((allowedDomains.Count == 0) || allowedDomains.Any(d => d.Contains(domainName.ToLower())))
+                    // An empty allowed list accepts every domain. Otherwise the group's domain must
+                    // be one of them, compared without regard to case.
+                    if ((allowedDomains.Count == 0) || allowedDomains.Any(d => d.Equals(domainName, StringComparison.OrdinalIgnoreCase)))
                     {
                         // Add throws on a duplicate key, so a memberOf entry equal to the primary
                         // group would fail here.

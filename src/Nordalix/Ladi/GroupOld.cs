@@ -22,9 +22,7 @@ namespace Nordalix.Ladi
 		{
 			if (IsLocalAccount())
 			{
-				Object DirectoryEntry = null;
-				// Members is null here, so the foreach throws NullReferenceException whenever it
-				// runs for a local account.
+				Object DirectoryEntry = new System.DirectoryServices.DirectoryEntry(DistinguishedName).Invoke("members", new object[0]);
 				IADsMembers Members = DirectoryEntry as IADsMembers;
 				foreach (IADs Member in Members)
 				{

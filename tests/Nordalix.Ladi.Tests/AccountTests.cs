@@ -56,6 +56,7 @@ namespace Nordalix.Ladi.Tests
             GroupOld sales = new GroupOld(new SID(ExampleSid + "-1201").ToBinary());
             Assert.Equal(new[] { "EXAMPLE", "Sales", @"EXAMPLE\Sales" }, new[] { sales.Domain, sales.SAMAccountName, sales.WindowsAccount });
             Assert.Throws<ArgumentException>(() => new UserOld(new SID(ExampleSid + "-1201").ToBinary()));
+            Assert.Equal("Sales", new ADObjectOld(new SID(ExampleSid + "-1201").ToBinary()).SAMAccountName);
 
             UserOld albert = new UserOld(_machine.ToUpper(), "albert");
             Assert.Equal(new[] { LocalSid + "-1002", _machine, "Albert Ahl" }, new[] { albert.SID.ToString(), albert.Domain, albert.DisplayName });

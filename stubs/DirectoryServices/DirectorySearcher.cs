@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace System.DirectoryServices
 {
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly DirectoryEntry _searchRoot;
 
@@ -46,6 +46,10 @@ namespace System.DirectoryServices
         {
             SearchResultCollection results = FindAll();
             return results.Count == 0 ? null : results[0];
+        }
+
+        public void Dispose()
+        {
         }
     }
 

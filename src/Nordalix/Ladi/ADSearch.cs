@@ -95,6 +95,8 @@ namespace Nordalix.Ladi
                 }
             }
             SearchResultCollection results = searcher.FindAll();
+            searcher.Dispose();
+            searchRoot.Dispose();
             ldapTimer.Stop();
             return results;
         }
@@ -190,9 +192,11 @@ namespace Nordalix.Ladi
                         
                         xmlDoc.DocumentElement.AppendChild(userElement);
                     }
+                    User.Dispose();
                 }
 
             }
+            localGroupEntry.Dispose();
             return xmlDoc.InnerXml;
         }
 
@@ -225,11 +229,13 @@ namespace Nordalix.Ladi
                             xmlDoc.DocumentElement.SetAttribute(ADProperties.GetName("displayname"), userEntry.Properties["FullName"][0].ToString());
                             xmlDoc.DocumentElement.SetAttribute(ADProperties.GetName("objectsid"), sid);
                             
+                            userEntry.Dispose();
                             break;
                         }
 
 
                     }
+                    userEntry.Dispose();
                 }
 
 
@@ -269,6 +275,8 @@ namespace Nordalix.Ladi
             }
 
             SearchResult result = searcher.FindOne();
+            searcher.Dispose();
+            searchRoot.Dispose();
 
             ldapTimer.Stop();
             return result;
@@ -368,7 +376,7 @@ namespace Nordalix.Ladi
             else
             {
                 Win32Exception ex = new Win32Exception();
-                string errorMessage = "LookupAccountSid failed. The object \"" + sid + "\" was not found in the directory (" + ex.ErrorCode + ", " + ex.Message + ").";
+                string errorMessage = "LookupAccountSid failed. The object \"" + sid + "\" was not found in the directory (" + ex.NativeErrorCode + ", " + ex.Message + ").";
                 Logger.LogError(errorMessage);
                 throw new Exception(errorMessage);
             }

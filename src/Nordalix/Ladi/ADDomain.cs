@@ -55,9 +55,9 @@ namespace Nordalix.Ladi
 		public static string GetADPath(string Domain)
 		{
 			string ADPath = string.Empty;
-			// Any domain that begins with the machine name is treated as local, so "pc1" and
+			// The machine name, alone or followed by a dot, is treated as local, so "pc1" and
 			// "pc1.example.local" both map to the WinNT provider for "pc1".
-			if (Domain.Length >= GetLocalComputer().Length && Domain.ToLower().Substring(0, GetLocalComputer().Length) == GetLocalComputer())
+			if (Domain.ToLower() == GetLocalComputer() || Domain.ToLower().StartsWith(GetLocalComputer() + "."))
 			{
 				ADPath = @"WinNT://" + GetLocalComputer();
 			}

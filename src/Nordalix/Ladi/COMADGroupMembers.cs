@@ -56,13 +56,14 @@ namespace Nordalix.Ladi
 
         /// <summary>
         /// Replaces any earlier results. Every &lt;user&gt; element found at any depth is counted,
-        /// and Index is not reset.
+        /// and Index starts again at 0.
         /// </summary>
         public void Load(string groups, string attributes)
         {
             COMWrapper wrapper = new COMWrapper();
             _xmlDocument = XDocument.Parse(wrapper.GetActiveDirectoryGroupMembers(groups, attributes));
             _users = _xmlDocument.Descendants("user").ToArray();
+            this.Index = 0;
         }
     }
 }

@@ -72,7 +72,7 @@ namespace Nordalix.Ladi
             // Both the computer name and the two loopback aliases route to the local account
             // search, which takes the raw, unescaped text because no LDAP filter is built.
             if ((Domain.ToLower() == ADDomain.GetLocalComputer()) ||
-                (Domain == "localhost") ||
+                (Domain.ToLower() == "localhost") ||
                 (Domain.ToLower() == "127.0.0.1"))
             {
                 result = ADSearch.FindLocalUsersXML(Search);

@@ -19,9 +19,10 @@ namespace Nordalix.Ladi
             if (UseCache)
             {
                 ObjectCache memoryCache = MemoryCache.Default;
-                if (memoryCache[Identifier] != null)
+                object value = memoryCache[Identifier];
+                if (value != null)
                 {
-                    result = memoryCache[Identifier].ToString();
+                    result = value.ToString();
                 }
             }
             return result;

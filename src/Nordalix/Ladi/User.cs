@@ -121,12 +121,12 @@ namespace Nordalix.Ladi
         }
 
         /// <summary>
-        /// Runs on every XML read; the memberof check stops the groups being appended again after
+        /// Runs on every XML read; the group check stops the groups being appended again after
         /// the first read.
         /// </summary>
         private void AddLimeGroupsToXml()
         {
-            if (_limeGroups.Count > 0 && _xmlDoc.SelectNodes("user/memberof").Count == 0)
+            if (_limeGroups.Count > 0 && _xmlDoc.SelectNodes("user/group").Count == 0)
             {
                 foreach (KeyValuePair<string, Group> grp in _limeGroups)
                 {

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml;
-using activedsnet;
+using ActiveDs;
 
 namespace Nordalix.Ladi
 {

@@ -2,7 +2,7 @@ using System;
 using System.DirectoryServices;
 using System.Xml;
 
-using activedsnet;
+using ActiveDs;
 
 namespace Nordalix.Ladi
 {

@@ -1,4 +1,4 @@
-namespace activedsnet
+namespace ActiveDs
 {
     using System.Runtime.ConstrainedExecution;
     using System.Runtime.InteropServices;

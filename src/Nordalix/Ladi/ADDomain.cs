@@ -276,8 +276,8 @@ namespace Nordalix.Ladi
 			else
 			{
 				string distinguishedName = directoryEntry.Properties["distinguishedName"][0].ToString();
-				int last_dc = distinguishedName.ToUpper().IndexOf(",DC=");
-				domain = distinguishedName.Substring(0 + last_dc + 4, distinguishedName.Length - last_dc - 4);
+				int first_dc = distinguishedName.ToUpper().IndexOf(",DC=");
+				domain = distinguishedName.Substring(0 + first_dc + 4, distinguishedName.Length - first_dc - 4);
 				domain = domain.Replace(",DC=", ".");
 			}
 			return domain.ToLower();
@@ -297,8 +297,8 @@ namespace Nordalix.Ladi
 			string Domain = DistinguishedName.ToLower();
 			// Uses the first ",dc=", so "cn=x,ou=y,dc=a,dc=b" gives "a.b". With no ",dc=" the
 			// index is -1 and the first three characters are dropped.
-			int last_dc = Domain.IndexOf(",dc=");
-			Domain = Domain.Substring(0 + last_dc + 4, Domain.Length - 4 - last_dc);
+			int first_dc = Domain.IndexOf(",dc=");
+			Domain = Domain.Substring(0 + first_dc + 4, Domain.Length - 4 - first_dc);
 			Domain = Domain.Replace(",dc=", ".");
 			return Domain;
 		}

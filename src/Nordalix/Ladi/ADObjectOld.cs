@@ -189,10 +189,10 @@ namespace Nordalix.Ladi
 			else
 			{
 				string distinguishedName = directoryEntry.Properties["distinguishedName"][0].ToString();
-				// Despite the name, IndexOf finds the first ",DC=", so everything after the first
-				// DC label becomes the domain, e.g. "CN=x,DC=a,DC=b" gives "a.b".
-				int last_dc = distinguishedName.ToUpper().IndexOf(",DC=");
-				domain = distinguishedName.Substring(0 + last_dc + 4, distinguishedName.Length - last_dc - 4);
+				// IndexOf finds the first ",DC=", so everything after the first DC label becomes
+				// the domain, e.g. "CN=x,DC=a,DC=b" gives "a.b".
+				int first_dc = distinguishedName.ToUpper().IndexOf(",DC=");
+				domain = distinguishedName.Substring(0 + first_dc + 4, distinguishedName.Length - first_dc - 4);
 				domain = domain.Replace(",DC=", ".");
 			}
 			return domain;

@@ -28,7 +28,7 @@ namespace Nordalix.Ladi
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         static extern bool LookupAccountSid(string lpSystemName, [MarshalAs(UnmanagedType.LPArray)] byte[] Sid,
             System.Text.StringBuilder lpName, ref uint cchName, System.Text.StringBuilder ReferencedDomainName, 
-            ref uint cchReferencedDomainNAme, out SID_NAME_USE peUse);
+            ref uint cchReferencedDomainName, out SID_NAME_USE peUse);
 
         /// <summary>
         /// Escapes the LDAP filter special characters as \hh hex pairs. Null or empty input is

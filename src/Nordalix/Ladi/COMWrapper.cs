@@ -43,17 +43,17 @@ namespace Nordalix.Ladi
             // it still acts as a wildcard, and the trailing '*' below makes every search a prefix
             // match.
             string search = EscapeLdapFilterValue(Search);
-            string usersFilter = "(&(objectClass=group)(|(sAMAccountName=" + search + "*)(displayName=" + search + "*)(name=" + search + "*)))";
+            string groupsFilter = "(&(objectClass=group)(|(sAMAccountName=" + search + "*)(displayName=" + search + "*)(name=" + search + "*)))";
 
             try
             {
                 // At most 100 groups come back, so a broad prefix returns a truncated list rather
                 // than an error.
-                result = ADSearch.FindGroupsXML(ADDomain.GetADPath(Domain), usersFilter, 100);
+                result = ADSearch.FindGroupsXML(ADDomain.GetADPath(Domain), groupsFilter, 100);
             }
             catch (Exception x)
             {
-                message = "The search \"" + usersFilter + "\" in " + Domain + " failed.";
+                message = "The search \"" + groupsFilter + "\" in " + Domain + " failed.";
                 Logger.LogError(message + " (" + x.Message + ")");
                 // The filter and domain go into the message and the log, so the caller sees
                 // exactly which query failed.

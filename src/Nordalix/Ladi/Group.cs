@@ -30,12 +30,12 @@ namespace Nordalix.Ladi
             SearchResult result = null;
 
             List<Tuple<string, string>> searchOptions = ADSearch.GetSearchOptionsList(account);
-            foreach(Tuple<string, string> tupe in searchOptions)
+            foreach(Tuple<string, string> searchOption in searchOptions)
             {
-                result = ADSearch.FindOne(tupe.Item1, tupe.Item2, null);
+                result = ADSearch.FindOne(searchOption.Item1, searchOption.Item2, null);
                 if(result != null)
                 {
-                    if(tupe.Item1.Substring(7) != ADDomain.GetCurrentDomain() || searchOptions.Count <= 1)
+                    if(searchOption.Item1.Substring(7) != ADDomain.GetCurrentDomain() || searchOptions.Count <= 1)
                     {
                         break;
                     }

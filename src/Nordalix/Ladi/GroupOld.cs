@@ -22,9 +22,9 @@ namespace Nordalix.Ladi
 		{
 			if (IsLocalAccount())
 			{
-				Object DirectoryEntry = new System.DirectoryServices.DirectoryEntry(DistinguishedName).Invoke("members", new object[0]);
-				IADsMembers Members = DirectoryEntry as IADsMembers;
-				foreach (IADs Member in Members)
+				Object members = new System.DirectoryServices.DirectoryEntry(DistinguishedName).Invoke("members", new object[0]);
+				IADsMembers objMembers = members as IADsMembers;
+				foreach (IADs Member in objMembers)
 				{
 					string name = Member.ADsPath;
 					int chars = Extensions.stringExtensions.CharacterCount(name, "/");

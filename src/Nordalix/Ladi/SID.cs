@@ -60,21 +60,21 @@ namespace Nordalix.Ladi
 
             textSID = textSID.Replace("--", "-");
 
-            //read subauth counts
+            //count the dashes
 
-            int subAuthCount = textSID.Length - textSID.Replace("-", "").Length;
+            int dashCount = textSID.Length - textSID.Replace("-", "").Length;
 
-            if (subAuthCount == 2)
+            if (dashCount == 2)
             {
                 sidBytes = new byte[8];
             }
-            else if (subAuthCount == 3)
+            else if (dashCount == 3)
             {
                 sidBytes = new byte[12];
             }
             else
             {
-                sidBytes = new byte[12 + ((subAuthCount - 3) * 4)];
+                sidBytes = new byte[12 + ((dashCount - 3) * 4)];
             }
 
             byte[] tempBytes;
@@ -82,7 +82,7 @@ namespace Nordalix.Ladi
             tempBytes = BitConverter.GetBytes(Convert.ToInt32(textSID.Extract("-", 1)));
             sidBytes[0] = tempBytes[0];
 
-            tempBytes = BitConverter.GetBytes(subAuthCount - 2);
+            tempBytes = BitConverter.GetBytes(dashCount - 2);
             sidBytes[1] = tempBytes[0];
 
             tempBytes = BitConverter.GetBytes(Convert.ToInt64(textSID.Extract("-", 2)));
@@ -96,7 +96,7 @@ namespace Nordalix.Ladi
 
             }
 
-            for (int i = 1; i <= (subAuthCount - 2); i++)
+            for (int i = 1; i <= (dashCount - 2); i++)
             {
                 tempBytes = BitConverter.GetBytes(Convert.ToUInt32(textSID.Extract("-", i + 2)));
                 // Sub-authority i lands at offset 4 + 4i, so the first starts at byte 8.

@@ -22,7 +22,7 @@ namespace Extensions
 
                 foreach (XmlNode node in doc.SelectNodes(xpath))
                 {
-                    list.Add(node.Attributes[attribute].Value.ToString());
+                    list.Add(node.Attributes[attribute].Value);
                 }
             }
         }

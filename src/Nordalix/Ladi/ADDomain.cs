@@ -83,13 +83,13 @@ namespace Nordalix.Ladi
 			SortedList domainList = new SortedList();
 			// The value marks whether a domain's trusts still need listing: 1 means done, 0 means
 			// pending for IterateDomains. The local machine has no trusts, so it starts at 1.
-			domainList.Add(GetLocalComputer(), (int)1);
+			domainList.Add(GetLocalComputer(), 1);
 			bool hasFullAccess = false;
 			// Only a machine joined to a domain gets trust discovery; otherwise the list holds
 			// just the machine.
 			if (GetCurrentDomain().Length > 0 && !domainList.ContainsKey(GetCurrentDomain()))
 			{
-				domainList.Add(GetCurrentDomain(), (int)0);
+				domainList.Add(GetCurrentDomain(), 0);
 				hasFullAccess = true;
 			}
 			ADTrusts trusts = new ADTrusts();
@@ -106,11 +106,11 @@ namespace Nordalix.Ladi
 						trusts.AddIfNotExists(relationship);
 						if (!domainList.ContainsKey(relationship.SourceName.ToLower()))
 						{
-							domainList.Add(relationship.SourceName.ToLower(), (int)0);
+							domainList.Add(relationship.SourceName.ToLower(), 0);
 						}
 						if (!domainList.ContainsKey(relationship.TargetName.ToLower()))
 						{
-							domainList.Add(relationship.TargetName.ToLower(), (int)0);
+							domainList.Add(relationship.TargetName.ToLower(), 0);
 						}
 					}
 				}
@@ -129,11 +129,11 @@ namespace Nordalix.Ladi
 						trusts.AddIfNotExists(relationship);
 						if (!domainList.ContainsKey(relationship.SourceName.ToLower()))
 						{
-							domainList.Add(relationship.SourceName.ToLower(), (int)0);
+							domainList.Add(relationship.SourceName.ToLower(), 0);
 						}
 						if (!domainList.ContainsKey(relationship.TargetName.ToLower()))
 						{
-							domainList.Add(relationship.TargetName.ToLower(), (int)0);
+							domainList.Add(relationship.TargetName.ToLower(), 0);
 						}
 					}
 				}
@@ -151,7 +151,6 @@ namespace Nordalix.Ladi
 			{
 				XmlElement e = xml.CreateElement("domain");
 				object key = domainList.GetKey(i);
-				object value = domainList[key];
 				e.SetAttribute("name", key.ToString().ToLower());
 				string sid = string.Empty;
 				// Every other domain is contacted to read its SID; an unreachable domain is listed
@@ -250,7 +249,7 @@ namespace Nordalix.Ladi
 			XmlNode domainRoot = xml.SelectSingleNode("domains/domain[@objectsid='" + sid_strip + "']");
 			if (domainRoot != null)
 			{
-				domain = domainRoot.Attributes["name"].Value.ToString();
+				domain = domainRoot.Attributes["name"].Value;
 			}
 			return domain;
 		}
@@ -537,7 +536,7 @@ namespace Nordalix.Ladi
 						/* Could not access the domain, maybe because it's offline */
 					}
 					/* Domain checked */
-					domainList[key] = (int)1;
+					domainList[key] = 1;
 					// A domain found here may sort before this one, so the scan starts over.
 					i = -1;
 				}

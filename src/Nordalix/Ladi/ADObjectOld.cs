@@ -34,8 +34,6 @@ namespace Nordalix.Ladi
 			else
 			{
 				DistinguishedName = path;
-				// This reassignment only changes the local parameter.
-				path = "LDAP://" + path;
 			}
 		}
 

@@ -67,8 +67,6 @@ namespace Nordalix.Ladi
             int sizeLimit = 0,
             List<string> attributeList = null)
         {
-            System.Diagnostics.Stopwatch ldapTimer = new System.Diagnostics.Stopwatch();
-            ldapTimer.Start();
             DirectoryEntry searchRoot = new DirectoryEntry(root);
             DirectorySearcher searcher = new DirectorySearcher(searchRoot);
             searcher.Filter = filter;
@@ -97,7 +95,6 @@ namespace Nordalix.Ladi
             SearchResultCollection results = searcher.FindAll();
             searcher.Dispose();
             searchRoot.Dispose();
-            ldapTimer.Stop();
             return results;
         }
 
@@ -250,8 +247,6 @@ namespace Nordalix.Ladi
             string filter,
             List<string> attributeList = null)
         {
-            System.Diagnostics.Stopwatch ldapTimer = new System.Diagnostics.Stopwatch();
-            ldapTimer.Start();
             DirectoryEntry searchRoot = new DirectoryEntry(root);
             DirectorySearcher searcher = new DirectorySearcher(searchRoot);
             searcher.Filter = filter;
@@ -278,7 +273,6 @@ namespace Nordalix.Ladi
             searcher.Dispose();
             searchRoot.Dispose();
 
-            ldapTimer.Stop();
             return result;
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -133,7 +132,6 @@ namespace Nordalix.Ladi
         /// </summary>
         public string GetActiveDirectoryGroupMembers(string Groups, string Attributes)
         {
-            Stopwatch sw = Stopwatch.StartNew();
             List<string> loadProperties = new List<string>() {
                 Global.AD_MEMBEROF,
                 Global.AD_PRIMARYGROUPID};
@@ -152,7 +150,7 @@ namespace Nordalix.Ladi
                     {
                         Group lg = new Group(node.Attributes[Global.XML_OBJECTSID].Value, 24)
                         {
-                            AutoCreateUsers = (Convert.ToInt32(node.Attributes["syncusers"].Value) == 1 ? true : false)
+                            AutoCreateUsers = Convert.ToInt32(node.Attributes["syncusers"].Value) == 1
                         };
                         // The Add extension keys on DistinguishedName and ignores duplicates, so
                         // listing a group twice keeps the first entry and its syncusers setting.
@@ -239,7 +237,6 @@ namespace Nordalix.Ladi
 
         public string GetActiveDirectoryUser(string Sid, string Groups, string Attributes)
         {
-            Stopwatch sw = Stopwatch.StartNew();
             Logger.LogDebug("GetActiveDirectoryUser. Sid: " + Sid + "; Groups: " + Groups + "; Attributes" + Attributes);
             
             List<string> loadProperties = new List<string>() {

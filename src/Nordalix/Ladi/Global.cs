@@ -205,8 +205,7 @@ namespace Nordalix.Ladi
 
             try
             {
-                ADDomain adDomain = new ADDomain();
-                System.Reflection.Assembly assm = adDomain.GetType().Assembly;
+                System.Reflection.Assembly assm = typeof(ADDomain).Assembly;
 
                 // A missing resource gives a null stream, which makes Load throw, and that is
                 // reported as InvalidProgramException.

@@ -171,7 +171,7 @@ namespace Nordalix.Ladi
             _xmlDoc = new XmlDocument();
             _xmlDoc.LoadXml("<?xml version=\"1.0\"?><group/>");
 
-            _xmlDoc.DocumentElement.SetDefaultAttributes((ADObject)this);
+            _xmlDoc.DocumentElement.SetDefaultAttributes(this);
         }
 
         private Group _parent = null;

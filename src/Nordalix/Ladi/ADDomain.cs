@@ -312,14 +312,14 @@ namespace Nordalix.Ladi
 		{
 			// The built XML is cached under "Domains"; an empty cached value is treated as not yet
 			// built.
-			string domains = Cache.GetString("Domains");
+			string domains = Cache.GetString(Global.CACHE_DOMAINS);
 			if (domains.Length == 0)
 			{
 				SortedList domainList = new SortedList();
 				try
 				{
 					/* Retrieve the domains from the registry */
-					object o = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\Nordalix\Nordalix Active Directory Integration", "Domains", null);
+					object o = Microsoft.Win32.Registry.GetValue(Global.REG_KEYPATH, Global.REG_VALUE_DOMAINS, null);
 					// Only a multi-string registry value is used; any other type is ignored, and
 					// an empty list falls back to discovery.
 					if (o != null && o.GetType().ToString().ToLower() == "system.string[]")
@@ -446,7 +446,7 @@ namespace Nordalix.Ladi
 					xml.DocumentElement.AppendChild(e);
 				}
 				domains = xml.InnerXml;
-				Cache.SetString("Domains", domains);
+				Cache.SetString(Global.CACHE_DOMAINS, domains);
 			}
 			return domains;
 		}

@@ -111,7 +111,7 @@ namespace Nordalix.Ladi
         {
             // The cache key joins root, filter, size limit and method name. An empty cached string
             // counts as a miss, so an empty result is never served from the cache.
-            string cacheKey = Root + ";" + Filter + ";" + SizeLimit + ";FindGroupsXML";
+            string cacheKey = Root + ";" + Filter + ";" + SizeLimit + ";" + Global.CACHE_FINDGROUPSXML;
             string result = Cache.GetString(cacheKey);
             if (result.Length == 0)
             {
@@ -151,7 +151,7 @@ namespace Nordalix.Ladi
 
             string localDomain = string.Empty;
             string localGroup = string.Empty;
-            GetGroupFromSid("S-1-5-32-545", ref localDomain, ref localGroup); // Sid for built-in Users group
+            GetGroupFromSid(Global.SID_USERS, ref localDomain, ref localGroup); // Sid for built-in Users group
             DirectoryEntry localGroupEntry = null;
             object members = null;
             try
@@ -287,7 +287,7 @@ namespace Nordalix.Ladi
 
         public static string FindUsersXML(string Root, string Filter, int SizeLimit = 0, List<string> attributeList = null)
         {
-            string cacheKey = Root + ";" + Filter + ";" + SizeLimit + ";" + string.Join(",", attributeList ?? new List<string>()) + ";FindUsersXML";
+            string cacheKey = Root + ";" + Filter + ";" + SizeLimit + ";" + string.Join(",", attributeList ?? new List<string>()) + ";" + Global.CACHE_FINDUSERSXML;
             string result = Cache.GetString(cacheKey);
             if (result.Length == 0)
             {

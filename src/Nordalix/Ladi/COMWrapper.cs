@@ -71,8 +71,8 @@ namespace Nordalix.Ladi
             // Both the computer name and the two loopback aliases route to the local account
             // search, which takes the raw, unescaped text because no LDAP filter is built.
             if ((Domain.ToLower() == ADDomain.GetLocalComputer()) ||
-                (Domain.ToLower() == "localhost") ||
-                (Domain.ToLower() == "127.0.0.1"))
+                (Domain.ToLower() == Global.LOCALHOST_NAME) ||
+                (Domain.ToLower() == Global.LOCALHOST_IP))
             {
                 result = ADSearch.FindLocalUsersXML(Search);
             }

@@ -46,7 +46,7 @@ namespace Nordalix.Ladi
                 throw new ArgumentOutOfRangeException("timeout");
             }
             // Writes to the 32-bit registry view, which is the same key the Timeout getter reads.
-            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\Nordalix\Nordalix Active Directory Integration", "Timeout", timeout, RegistryValueKind.DWord);
+            Registry.SetValue(Global.REG_KEYPATH, Global.REG_VALUE_TIMEOUT, timeout, RegistryValueKind.DWord);
         }
 
         /// <summary>
@@ -61,19 +61,19 @@ namespace Nordalix.Ladi
 
                 // The timeout itself is cached for 60 seconds, so a change in the registry takes
                 // up to a minute to apply. A value that cannot be converted falls back to 300.
-                if (memoryCache["Timeout"] != null)
+                if (memoryCache[Global.CACHE_TIMEOUT] != null)
                 {
                     try
                     {
-                        result = Convert.ToInt32(memoryCache["Timeout"]);
+                        result = Convert.ToInt32(memoryCache[Global.CACHE_TIMEOUT]);
                     }
                     catch
                     { }
                 }
                 else
                 {
-                    string keyName = @"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\Nordalix\Nordalix Active Directory Integration";
-                    string valueName = "Timeout";
+                    string keyName = Global.REG_KEYPATH;
+                    string valueName = Global.REG_VALUE_TIMEOUT;
                     object value = Registry.GetValue(keyName, valueName, DefaultTimeout) ?? DefaultTimeout;
                     try
                     {
@@ -81,7 +81,7 @@ namespace Nordalix.Ladi
                     }
                     catch
                     { }
-                    memoryCache.Set("Timeout", result, DateTime.Now.AddSeconds(60));
+                    memoryCache.Set(Global.CACHE_TIMEOUT, result, DateTime.Now.AddSeconds(60));
                 }
                 return result;
             }

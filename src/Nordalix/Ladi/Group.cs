@@ -261,8 +261,7 @@ namespace Nordalix.Ladi
 
         /// <summary>
         /// Foreign security principals are resolved only when the group was found in the current
-        /// domain and several domains were tried. The value 1 &lt;&lt; 3 | 1 &lt;&lt; 2 is
-        /// GroupMembers plus UserMembers, which is 12.
+        /// domain and several domains were tried.
         /// </summary>
         public void PopulateAllMembers(List<string> attributeList = null, bool isSubGroup = false)
         {
@@ -270,7 +269,7 @@ namespace Nordalix.Ladi
             PopulateUserMembers(attributeList);
             if (severalDomains)
             {
-                PopulateForeignSecurityPrincipals(attributeList, 1 << 3 | 1 << 2);
+                PopulateForeignSecurityPrincipals(attributeList, (int)(GroupOptions.GroupMembers | GroupOptions.UserMembers));
             }
         }
 
